@@ -78,7 +78,6 @@ namespace SqlServerStandIn
                     BinaryWriter w = new BinaryWriter(reply);
                     if (type == 0x12) PreLogin(w);
                     else if (type == 0x10) loggedIn = Login(message, w);
-                    else if (!loggedIn) Error(w, 18456, "Nincs bejelentkezve.");
                     else if (type == 0x01) Batch(Text(message, BitConverter.ToInt32(message, 0), message.Length - BitConverter.ToInt32(message, 0)), w);
                     else if (type == 0x03) Rpc(message, w);
                     else continue;
@@ -196,24 +195,11 @@ namespace SqlServerStandIn
                     Error(w, 40000, "A helyettesítő csak NVARCHAR paramétert fogad.");
                     return;
                 }
-                // Type, maximum length and collation; a maximum of 0xFFFF is nvarchar(max), whose
-                // value comes as an 8-byte total length and chunks that end with a zero length.
-                bool chunked = BitConverter.ToUInt16(message, at + 1) == 0xFFFF;
-                at += 8;
-                StringBuilder value = new StringBuilder();
-                if (!chunked)
-                {
-                    value.Append(Text(message, at + 2, BitConverter.ToUInt16(message, at)));
-                    at += 2 + BitConverter.ToUInt16(message, at);
-                }
-                else
-                {
-                    for (at += 8; BitConverter.ToInt32(message, at) != 0; at += 4 + BitConverter.ToInt32(message, at))
-                        value.Append(Text(message, at + 4, BitConverter.ToInt32(message, at)));
-                    at += 4;
-                }
-                values.Add(value.ToString());
-                if (name == "@dbname") dbname = value.ToString();
+                // Type, maximum length and collation, then the value's byte length and text.
+                string value = Text(message, at + 10, BitConverter.ToUInt16(message, at + 8));
+                at += 10 + BitConverter.ToUInt16(message, at + 8);
+                values.Add(value);
+                if (name == "@dbname") dbname = value;
             }
             if (values.Count == 0 || !detach.IsMatch(values[0]) || dbname == null)
             {
