@@ -196,8 +196,9 @@ namespace SqlServerStandIn
                     return;
                 }
                 // Type, maximum length and collation, then the value's byte length and text.
-                string value = Text(message, at + 10, BitConverter.ToUInt16(message, at + 8));
-                at += 10 + BitConverter.ToUInt16(message, at + 8);
+                int length = BitConverter.ToUInt16(message, at + 8);
+                string value = Text(message, at + 10, length);
+                at += 10 + length;
                 values.Add(value);
                 if (name == "@dbname") dbname = value;
             }
