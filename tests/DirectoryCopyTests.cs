@@ -2,8 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Windows.Forms;
 using sqlservermigralo;
 using Xunit;
+
+// Mono's Windows Forms takes one thread at a time, and two test classes open forms.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Tests
 {
@@ -42,7 +46,7 @@ namespace Tests
             Assert.False(File.Exists(Path.Combine(target, "c.txt")));
             Assert.Equal("uj d", File.ReadAllText(Path.Combine(target, "al", "d.mdf")));
             Assert.Equal(new[] { "a.mdf", "b.mdf", "d.mdf" }, steps.Select(e => e.Status).OrderBy(n => n));
-            Assert.Equal(new[] { 33, 66, 100 }, steps.Select(e => e.Percentage));
+            Assert.Equal(new[] { 50, 100, 100 }, steps.Select(e => e.Percentage));
         }
 
         [Fact]
@@ -72,6 +76,25 @@ namespace Tests
             if (backup) Assert.Equal("regi a", File.ReadAllText(Path.Combine(target, "a.mdf.backup")));
             Assert.Contains(logged, log.ToString());
             Assert.Contains("Információ: A(z) a.mdf nevű állomány felülírása sikeres.", log.ToString());
+        }
+
+        [Theory]
+        [InlineData(false, DialogResult.No)]
+        [InlineData(true, DialogResult.Cancel)]
+        public void StoppingAtAnExistingFileCopiesNoSubfolder(bool overwrite, DialogResult answer)
+        {
+            Directory.CreateDirectory(target);
+            File.WriteAllText(Path.Combine(target, "a.mdf"), "regi a");
+            // Answers the prompt about a.mdf as the user would.
+            Timer timer = new Timer { Interval = 100 };
+            timer.Tick += (sender, e) => { foreach (Form form in Application.OpenForms.Cast<Form>().ToList()) form.DialogResult = answer; };
+            timer.Start();
+
+            new DirectoryCopy().directoryCopy(source, target, true, true, overwrite, false, log);
+            timer.Dispose();
+
+            Assert.Equal("regi a", File.ReadAllText(Path.Combine(target, "a.mdf")));
+            Assert.False(Directory.Exists(Path.Combine(target, "al")));
         }
 
         [Fact]

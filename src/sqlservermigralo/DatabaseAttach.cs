@@ -57,12 +57,12 @@ namespace sqlservermigralo
                     {
                         UpdateStatus(file.Name + " (" + file.Path + ")", (int)fPercent);                        
 
-                        SqlConnection sqlConn = new SqlConnection();
+                        using SqlConnection sqlConn = new SqlConnection();
        
                         if (!dbUser) sqlConn.ConnectionString = string.Format("Data Source={0};Initial Catalog=master;Trusted_Connection=Yes;Connection Timeout=30", @".\" + SQLInstanceName);
                         else if (dbUser) sqlConn.ConnectionString = string.Format("Data Source={0};Initial Catalog=master;Connection Timeout=30;User Id={1};Password={2}", @".\" + SQLInstanceName, dbUserName, dbUserPass);
 
-                        SqlCommand cmdCreateDatabase = new SqlCommand("", sqlConn);
+                        using SqlCommand cmdCreateDatabase = new SqlCommand("", sqlConn);
                         // The name is bound as a parameter, so it needs no quoting here, unlike
                         // the attach text below.
                         cmdCreateDatabase.CommandText = "EXEC MASTER.dbo.sp_detach_db @dbname = @dbname,@keepfulltextindexfile = N'true'";
@@ -76,13 +76,16 @@ namespace sqlservermigralo
                          DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss") +
                          "   Információ: A(z) " + file.Name + " nevű adatbázis leválasztása sikeresen megtörtént az " + SQLInstanceName + " szerverről.");
                     }
-                    catch
+                    catch (Exception ex)
                     {
+                        if (tw != null) tw.WriteLine("" +
+                            DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss") +
+                            "   Figyelmeztetés: A(z) " + file.Name + " nevű adatbázis leválasztása problémába ütközött az " + SQLInstanceName + " szerveren. (" + ex.Message + ")");
                     }
 
 
                 }
-                // A failed detach is neither logged nor shown. In detach_attach mode the attach is
+                // A failed detach is logged but not shown. In detach_attach mode the attach is
                 // still tried.
                 if(mode == "detach_attach" || mode == "attach")
                 {
@@ -90,12 +93,12 @@ namespace sqlservermigralo
                     {
                         UpdateStatus(file.Name + " (" + file.Path + ")", (int)fPercent);
 
-                        SqlConnection sqlConn = new SqlConnection();
+                        using SqlConnection sqlConn = new SqlConnection();
 
                         if (!dbUser) sqlConn.ConnectionString = string.Format("Data Source={0};Initial Catalog=master;Trusted_Connection=Yes;Connection Timeout=30", @".\" + SQLInstanceName);
                         else if (dbUser) sqlConn.ConnectionString = string.Format("Data Source={0};Initial Catalog=master;Connection Timeout=30;User Id={1};Password={2}", @".\" + SQLInstanceName, dbUserName, dbUserPass);
 
-                        SqlCommand cmdCreateDatabase = new SqlCommand("", sqlConn);
+                        using SqlCommand cmdCreateDatabase = new SqlCommand("", sqlConn);
                         // Brackets and quotes are doubled so the name fits a [ ] identifier and
                         // the paths fit N'' literals. The log path replaces the last four
                         // characters of the data path, so "D:\Db\Ceg.mdf" becomes

@@ -38,6 +38,7 @@ namespace sqlservermigralo
             if (!Directory.Exists(destDirName)) Directory.CreateDirectory(destDirName);
 
             FileInfo[] files = dir.GetFiles();
+            int selected = fileList == null ? files.Length : Array.FindAll(files, f => fileList.Contains(f.Name)).Length;
             foreach (FileInfo file in files)
             {
                 if (cancelFlag) break;
@@ -45,10 +46,9 @@ namespace sqlservermigralo
                 // A null fileList copies every file in the folder.
                 if ((fileList != null && fileList.Contains(file.Name)) | fileList == null)
                 {
-                    // Counts only the selected files but divides by all files in the folder, so
-                    // selecting 2 of 4 files ends at 50 percent. Each subfolder starts again from
-                    // zero.
-                    double fPercent = ((++i * 100) / files.Length);
+                    // Counts the selected files out of the folder's selected files. Each subfolder
+                    // starts again from zero.
+                    double fPercent = ((++i * 100) / selected);
                     UpdateStatus(file.Name, (int)fPercent);
 
                     string temppath = Path.Combine(destDirName, file.Name);
@@ -72,9 +72,8 @@ namespace sqlservermigralo
                             "\n\nHa szeretné folytatni a következő állományra ugorva, akkor nyomjon Igen-t, ha leállítja a folyamatot akkor Nem-et.", "Hiba",
                                     System.Windows.Forms.MessageBoxButtons.YesNo, System.Windows.Forms.MessageBoxIcon.Error);
 
-                                // break ends only this folder's file loop. Subfolders are still
-                                // copied below unless cancelFlag is set.
-                                if (res == System.Windows.Forms.DialogResult.No) break;
+                                // cancelFlag also keeps the subfolders below from being copied.
+                                if (res == System.Windows.Forms.DialogResult.No) { cancelFlag = true; break; }
                             } 
                         } else
                         {
@@ -132,10 +131,9 @@ namespace sqlservermigralo
                                         "\n\nHa szeretné folytatni a következő állományra ugorva, akkor nyomjon Igen-t, ha leállítja a folyamatot akkor Nem-et.", "Hiba",
                                                 System.Windows.Forms.MessageBoxButtons.YesNo, System.Windows.Forms.MessageBoxIcon.Error);
 
-                                            // Choosing No stops before the error line below is
-                                            // written, so the log records no failure for this
-                                            // file.
-                                            if (res == System.Windows.Forms.DialogResult.No) break;
+                                            // Choosing No still writes the error line below;
+                                            // cancelFlag then stops the next file and subfolder.
+                                            if (res == System.Windows.Forms.DialogResult.No) cancelFlag = true;
                                         }
 
                                         tw.WriteLine("" +
@@ -148,6 +146,7 @@ namespace sqlservermigralo
                                 // Cancel arrives here with nothing copied for this file.
                                 if (resOverwrite == System.Windows.Forms.DialogResult.Cancel)
                                 {
+                                    cancelFlag = true;
                                     break;
                                 }
                             } else
