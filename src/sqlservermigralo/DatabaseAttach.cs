@@ -62,15 +62,15 @@ namespace sqlservermigralo
                         if (!dbUser) sqlConn.ConnectionString = string.Format("Data Source={0};Initial Catalog=master;Trusted_Connection=Yes;Connection Timeout=30", @".\" + SQLInstanceName);
                         else if (dbUser) sqlConn.ConnectionString = string.Format("Data Source={0};Initial Catalog=master;Connection Timeout=30;User Id={1};Password={2}", @".\" + SQLInstanceName, dbUserName, dbUserPass);
 
-                        using SqlCommand cmdCreateDatabase = new SqlCommand("", sqlConn);
+                        using SqlCommand cmdDetachDatabase = new SqlCommand("", sqlConn);
                         // The name is bound as a parameter, so it needs no quoting here, unlike
                         // the attach text below.
-                        cmdCreateDatabase.CommandText = "EXEC MASTER.dbo.sp_detach_db @dbname = @dbname,@keepfulltextindexfile = N'true'";
-                        cmdCreateDatabase.Parameters.AddWithValue("@dbname", file.Name);
+                        cmdDetachDatabase.CommandText = "EXEC MASTER.dbo.sp_detach_db @dbname = @dbname,@keepfulltextindexfile = N'true'";
+                        cmdDetachDatabase.Parameters.AddWithValue("@dbname", file.Name);
 
                         sqlConn.Open();
-                        cmdCreateDatabase.ExecuteNonQuery();
-                        cmdCreateDatabase.Dispose();
+                        cmdDetachDatabase.ExecuteNonQuery();
+                        cmdDetachDatabase.Dispose();
                         sqlConn.Dispose();
                         if(tw != null) tw.WriteLine("" +
                          DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss") +
