@@ -37,15 +37,12 @@ namespace sqlservermigralo
         {
             List<DatabaseInfo> fileListRet = new List<DatabaseInfo>();
 
-            string dbname;
             int i = 0;
             cancelFlag = false;
 
             foreach (DatabaseInfo file in fileList)
             {
                 if (cancelFlag) break;
-
-                dbname = file.Name;
 
                 // Integer percent of databases reached: the 1st of 3 gives 33 and the 3rd gives
                 // 100. An empty list never enters the loop, so Count is never zero here.
